@@ -13,7 +13,7 @@ using Microsoft.Win32;
 
 internal static class NeroxisInstaller
 {
-    private const string DownloadBase = "http://203.0.113.10:8090/download/";
+    private static string DownloadBase = "http://203.0.113.10:8090/download/";
     private const string PackageName = "BAR-Neroxis-Launcher-win64.zip";
     private const string PublicModulus =
         "BA7EBFBB7732D1BA7DCCC2E2DAF567F9E93F81621857EE6902FA3751CE0217F5"
@@ -47,6 +47,8 @@ internal static class NeroxisInstaller
             home = overridden;
             registryName = "EclipseLauncher-test";
         }
+        string server = Environment.GetEnvironmentVariable("ECLIPSE_DOWNLOAD_BASE");
+        if (!string.IsNullOrEmpty(server)) DownloadBase = server;
         string script = Path.Combine(home, "bar-map-launcher.bat");
         string mode = args.Length > 0 ? args[0].ToLowerInvariant() : "";
 
@@ -112,7 +114,7 @@ internal static class NeroxisInstaller
         {
             string description;
             using (WebClient client = new WebClient())
-                description = client.DownloadString("http://203.0.113.10:8090/download/package.json");
+                description = client.DownloadString(DownloadBase + "package.json");
             string sha256 = Field(description, "sha256");
             string signature = Field(description, "signature");
             if (sha256 == null || signature == null || !Verify(sha256, signature))

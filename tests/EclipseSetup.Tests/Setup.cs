@@ -14,6 +14,7 @@ sealed class Setup : IDisposable
     static readonly string Root = FindRoot(AppContext.BaseDirectory);
     public readonly string Folder = Directory.CreateTempSubdirectory("eclipse-").FullName;
     public string Install => Path.Combine(Folder, "install");
+    public string DownloadBase;
 
     public Process Start(params string[] args)
     {
@@ -22,6 +23,7 @@ sealed class Setup : IDisposable
         foreach (string arg in args) info.ArgumentList.Add(arg);
         info.Environment["HOME"] = Path.Combine(Folder, "home");
         info.Environment["ECLIPSE_INSTALL_DIR"] = Install;
+        if (DownloadBase != null) info.Environment["ECLIPSE_DOWNLOAD_BASE"] = DownloadBase;
         info.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + info.Environment["PATH"];
         return Process.Start(info);
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -63,5 +64,55 @@ public class JobTests
 
         lock (requested) Assert.Equal(new[] { "/download/package.json" }, requested);
         Assert.False(Directory.Exists(setup.Install));
+    }
+
+    [Fact]
+    public void StartRegistersAndRunsTheInstalledLauncherScript()
+    {
+        using var setup = new Setup();
+        Directory.CreateDirectory(Path.Combine(setup.Install, "app"));
+        File.WriteAllText(Path.Combine(setup.Install, "app", "launcher.jar"), "");
+        File.WriteAllText(Path.Combine(setup.Install, "bar-map-launcher.bat"), "");
+
+        string output = setup.Run(null);
+
+        Assert.Contains("cmd.exe /c " + Path.Combine(setup.Install, "bar-map-launcher.bat") + "\n", output);
+        Assert.Contains("in " + setup.Install + "\n", output);
+        Assert.Equal(setup.Install, setup.Entry("InstallLocation"));
+    }
+
+    [Fact]
+    public void QuietUninstallStopsTheLauncherAndRemovesTheEntryAndFolder()
+    {
+        using var setup = new Setup();
+        setup.Run(null, "/register");
+        string elsewhere = Path.Combine(setup.Folder, "elsewhere");
+        Directory.CreateDirectory(elsewhere);
+        File.Copy("/bin/sleep", Path.Combine(setup.Install, "javaw"));
+        File.Copy("/bin/sleep", Path.Combine(elsewhere, "javaw"));
+        using Process launcher = Process.Start(Path.Combine(setup.Install, "javaw"), "300");
+        using Process other = Process.Start(Path.Combine(elsewhere, "javaw"), "300");
+        try
+        {
+            setup.Run(null, "/uninstall", "/quiet");
+
+            Assert.True(launcher.HasExited);
+            Assert.False(other.HasExited);
+            Assert.Null(setup.Entry("InstallLocation"));
+            Assert.False(Directory.Exists(setup.Install));
+        }
+        finally { other.Kill(); }
+    }
+
+    [Fact]
+    public void UninstallAnsweredNoKeepsTheEntryAndFolder()
+    {
+        using var setup = new Setup();
+        setup.Run(null, "/register");
+
+        setup.Run("Tab Return", "/uninstall");
+
+        Assert.Equal(setup.Install, setup.Entry("InstallLocation"));
+        Assert.True(File.Exists(Path.Combine(setup.Install, "EclipseSetup.exe")));
     }
 }

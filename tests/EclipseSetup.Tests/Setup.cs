@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 
 namespace EclipseSetup.Tests;
@@ -28,17 +27,24 @@ sealed class Setup : IDisposable
         return Process.Start(info);
     }
 
-    // Runs the program to its end, pressing keys (xdotool) on its message boxes while it runs;
+    // Runs the program to its end, pressing keys (xdotool) once a window of its is shown;
     // returns all that it and the processes it started printed.
     public string Run(string keys, params string[] args)
     {
         using Process program = Start(args);
         var output = program.StandardOutput.ReadToEndAsync();
         for (int i = 0; i < 60 && !program.WaitForExit(1000); i++)
-            if (keys != null) Process.Start("xdotool", "key " + keys).WaitForExit();
+            if (keys != null && Xdotool("search --onlyvisible --name ^Eclipse$") == 0) Xdotool("key " + keys);
         if (!program.HasExited) program.Kill(true);
         Assert.Equal(0, program.ExitCode);
         return output.Result;
+    }
+
+    static int Xdotool(string arguments)
+    {
+        using Process xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { RedirectStandardOutput = true });
+        xdotool.WaitForExit();
+        return xdotool.ExitCode;
     }
 
     // A value of the uninstall entry, read from Mono's registry store; null when there is none.

@@ -27,7 +27,7 @@ sealed class Setup : IDisposable
         return Process.Start(info);
     }
 
-    // Runs the program to its end, pressing keys (xdotool) once a window of its is shown;
+    // Runs the program to its end, pressing keys (xdotool) once the program shows a window;
     // returns all that it and the processes it started printed.
     public string Run(string keys, params string[] args)
     {

@@ -122,7 +122,7 @@ internal static class NeroxisInstaller
 
             using (WebClient client = new WebClient())
             {
-                System.Threading.ManualResetEvent done = new System.Threading.ManualResetEvent(false);
+                ManualResetEvent done = new ManualResetEvent(false);
                 Exception failure = null;
                 client.DownloadProgressChanged += (sender, e) =>
                 {
